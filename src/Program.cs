@@ -1,0 +1,21 @@
+using System;
+using System.Windows.Forms;
+using System.Management;
+
+namespace EventLogQueryTool
+{
+    // 应用程序入口
+    internal static class Program
+    {
+        /// <summary>
+        /// Windows Forms needs a single-threaded apartment on the UI thread.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
+        }
+    }
+}
