@@ -113,10 +113,8 @@ namespace EventLogQueryTool
                     writer.WriteLine();
                     
                     writer.WriteLine("[Settings]");
-                    // The written line puts " ; ..." after the value. LoadConfig keeps that as
-                    // part of the value, so the engine read back from this line does not match
-                    // "bing" or "google" and falls back to the baidu URL.
-                    writer.WriteLine("SearchEngine=" + _searchEngine + " ; 可选: baidu, bing, google");
+                    writer.WriteLine("; 可选: baidu, bing, google");
+                    writer.WriteLine("SearchEngine=" + _searchEngine);
                     writer.WriteLine();
 
                     writer.WriteLine("[EventDescriptions]");

@@ -212,9 +212,7 @@ namespace EventLogQueryTool
         {
             try
             {
-                // The full InstanceId is cast, so events whose high bits are set get an ID that
-                // differs from the displayed event ID.
-                int eventId = (int)entry.InstanceId;
+                int eventId = (int)(entry.InstanceId & 0xFFFF);
                 string source = entry.Source;
                 string description = ConfigManager.GetEventDescription(eventId, source, entry.Message);
 
