@@ -202,7 +202,7 @@ namespace EventLogQueryTool
 
         public string GenerateFilterKey(DateTime start, DateTime end, SmartCacheManager.EventFilter filter)
         {
-            var baseKey = GenerateBaseKey(start, end);
+            var baseKey = $"{start:yyyyMMddHHmmss}_{end:yyyyMMddHHmmss}";
             var filterHash = filter.GetHashString();
             return $"{baseKey}_{filterHash}";
         }

@@ -63,12 +63,11 @@ namespace EventLogQueryTool
                             string key = line.Substring(0, equalsIndex).Trim();
                             string value = line.Substring(equalsIndex + 1).Trim();
                             
-                            // Keys are case-sensitive. The value is everything after the first
-                            // '=', so any text after it, such as a trailing "; ..." note, stays
-                            // part of the value.
+                            // Keys are case-sensitive. A trailing "; ..." note after the engine
+                            // name is not part of it.
                             if (key == "SearchEngine")
                             {
-                                _searchEngine = value.ToLowerInvariant();
+                                _searchEngine = value.Split(';')[0].Trim().ToLowerInvariant();
                             }
                         }
                     }
@@ -205,7 +204,7 @@ namespace EventLogQueryTool
             // s as normal, and 20 s or more as slow.
             if (originalDescription.Contains("系统启动时间为") || originalDescription.Contains("system startup time is"))
             {
-                var match = Regex.Match(originalDescription, @"(\d+)\s*秒");
+                var match = Regex.Match(originalDescription, @"(\d+)\s*(?:秒|seconds?)");
                 if (match.Success && int.TryParse(match.Groups[1].Value, out int seconds))
                 {
                     string speed = $"系统启动完成，启动耗时: {seconds}秒";

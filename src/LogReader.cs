@@ -109,15 +109,15 @@ namespace EventLogQueryTool
                 while (currentStart < end)
                 {
                     var currentEnd = currentStart + chunkSize;
-                    // The last chunk is clamped to end. Query bounds are inclusive, so an event
-                    // exactly on a chunk boundary can be returned twice.
+                    // The last chunk is clamped to end. Query bounds are inclusive, so the next
+                    // chunk starts one tick after this one ends.
                     if (currentEnd > end) currentEnd = end;
 
                     var chunkEvents = SafeReadEventLogChunk(logName, currentStart, currentEnd);
                     if (chunkEvents.Count > 0)
                         allEvents.AddRange(chunkEvents);
 
-                    currentStart = currentEnd;
+                    currentStart = currentEnd.AddTicks(1);
                     // Pauses 50 ms between chunks but not after the last one.
                     if (currentStart < end)
                         Thread.Sleep(50);
@@ -171,8 +171,9 @@ namespace EventLogQueryTool
                 string query = $"SELECT * FROM Win32_NTLogEvent WHERE TimeGenerated >= '{startTime}' AND TimeGenerated <= '{endTime}'";
 
                 using (var searcher = new ManagementObjectSearcher(query))
+                using (var results = searcher.Get())
                 {
-                    foreach (ManagementObject obj in searcher.Get().Cast<ManagementObject>())
+                    foreach (ManagementObject obj in results.Cast<ManagementObject>())
                     {
                         var eventItem = ConvertManagementObject(obj);
                         if (eventItem != null)
@@ -260,9 +261,9 @@ namespace EventLogQueryTool
 
         private EventType GetEventType(int eventId, string source)
         {
-             // Checks run top to bottom and the first match wins. "Kernel" is tested before
-             // "Kernel-Power", and "Power" before that, so a Kernel-Power source is classed as
-             // Other, not Shutdown.
+             // Checks run top to bottom and the first match wins, so Kernel-Power is tested before
+             // "Power" and "Kernel".
+            if (source.Contains("Shutdown") || source.Contains("Kernel-Power")) return EventType.Shutdown;
              if (source.Contains("Power") || source.Contains("Power-Troubleshooter")) return EventType.Other;
             if (source.Contains("Security") || source.Contains("SPP")) return EventType.Other;
             if (source.Contains("Service") || source.Contains("Control Manager")) return EventType.Other;
@@ -270,7 +271,6 @@ namespace EventLogQueryTool
 
             if (source.Contains("Startup") || source.Contains("Boot") || source.Contains("Kernel-Boot")) return EventType.Startup;
             if (source.Contains("Hardware") || source.Contains("Kernel") || source.Contains("Driver")) return EventType.Other;
-            if (source.Contains("Shutdown") || source.Contains("Kernel-Power")) return EventType.Shutdown;
             if (source.Contains("Hibernate") || source.Contains("Sleep") || source.Contains("Resume")) return EventType.Hibernate;
             if (source.Contains("Error") || source.Contains("Critical") || source.Contains("Failure")) return EventType.Error;
             return EventType.Other;
@@ -410,7 +410,7 @@ namespace EventLogQueryTool
                 if (chunkEvents.Count > 0)
                     events.AddRange(chunkEvents);
 
-                currentStart = currentEnd;
+                currentStart = currentEnd.AddTicks(1);
                 if (currentStart < end)
                     Thread.Sleep(50);
             }
@@ -431,7 +431,7 @@ namespace EventLogQueryTool
                     int count = 0;
                     // Stops at 10000 converted events per chunk, so very busy chunks are silently
                     // truncated. Records that fail conversion do not count toward the limit.
-                    while ((record = reader.ReadEvent()) != null && count < 10000)
+                    while (count < 10000 && (record = reader.ReadEvent()) != null)
                     {
                         using (record)
                         {

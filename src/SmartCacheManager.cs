@@ -152,7 +152,7 @@ namespace EventLogQueryTool
                     {
                         // The dictionary's enumeration order gives no ordering guarantee;
                         // ApplyFilter sorts the result afterwards.
-                        mergedEvents.AddRange(kvp.Value);
+                        mergedEvents.AddRange(kvp.Value.Where(e => e.Time >= start && e.Time <= end));
                     }
 
                     originalCount = mergedEvents.Count;
@@ -162,13 +162,11 @@ namespace EventLogQueryTool
 
                     // 缓存组合结果
                     var dependencies = new HashSet<string>(dateKeys);
-                    // Stores the filtered list under this key and returns the same list to the
-                    // caller, so a caller that changes it also changes the cached entry.
                     AddToCompositeCache(compositeKey, filteredEvents, originalCount, dependencies);
 
                     // Counts as a base hit even though a composite entry has just been created.
                     _statistics.RecordHit(CacheType.Base);
-                    return filteredEvents;
+                    return filteredEvents.ToList(); // 返回副本
                 }
 
                 _statistics.RecordMiss();
@@ -241,15 +239,16 @@ namespace EventLogQueryTool
         #region 私有方法
 
         /// <summary>
-        /// Every day from start to end gets a list. An event dated outside the range gets its own
-        /// day key rather than being dropped.
+        /// Every day that the range covers whole, from 00:00:00 to 23:59:59, gets a list; events on
+        /// a partly covered day are left out, so that day is not cached as complete. An event dated
+        /// outside the range gets its own day key rather than being dropped.
         /// </summary>
         private Dictionary<string, List<EventItem>> SplitEventsByDay(DateTime start, DateTime end, List<EventItem> events)
         {
             var result = new Dictionary<string, List<EventItem>>();
 
             // 初始化每一天
-            for (var date = start.Date; date <= end.Date; date = date.AddDays(1))
+            for (var date = start.TimeOfDay == TimeSpan.Zero ? start.Date : start.Date.AddDays(1); date.AddDays(1).AddSeconds(-1) <= end; date = date.AddDays(1))
             {
                 result[date.ToString("yyyyMMdd")] = new List<EventItem>();
             }
@@ -260,7 +259,7 @@ namespace EventLogQueryTool
                 var dateKey = evt.Time.Date.ToString("yyyyMMdd");
                 if (result.ContainsKey(dateKey))
                     result[dateKey].Add(evt);
-                else
+                else if (evt.Time < start || evt.Time > end)
                 {
                     result[dateKey] = new List<EventItem> { evt };
                 }
@@ -270,13 +269,13 @@ namespace EventLogQueryTool
         }
 
         /// <summary>
-        /// The eviction check runs before the existing-key test, so merging into a day that is
-        /// already cached can still evict another day, possibly the one being merged into.
+        /// Only a day that is not cached yet can evict another day; merging into a cached day
+        /// evicts nothing.
         /// </summary>
         private void AddToDailyCache(string dateKey, List<EventItem> data)
         {
             // 检查缓存大小限制
-            if (_dailyCache.Count >= MAX_DAILY_CACHE_ITEMS)
+            if (_dailyCache.Count >= MAX_DAILY_CACHE_ITEMS && !_dailyCache.ContainsKey(dateKey))
                 RemoveLeastUsedDailyItem();
 
             // 如果已存在，合并数据
@@ -451,11 +450,12 @@ namespace EventLogQueryTool
 
         /// <summary>
         /// Builds the same format as CacheKeyGenerator.GenerateFilterKey; the two must stay
-        /// identical or a lookup will not find the stored entry.
+        /// identical or a lookup will not find the stored entry. The key holds the times to the
+        /// second, so two ranges on the same days with other times of day get their own entries.
         /// </summary>
         private string GenerateCompositeKey(DateTime start, DateTime end, EventFilter filter)
         {
-            var baseKey = $"{start:yyyyMMdd}_{end:yyyyMMdd}";
+            var baseKey = $"{start:yyyyMMddHHmmss}_{end:yyyyMMddHHmmss}";
             var filterHash = filter.GetHashString();
             return $"{baseKey}_{filterHash}";
         }

@@ -57,6 +57,11 @@ namespace EventLogQueryTool.Tests
 
             Assert.Equal("必应", ConfigManager.GetCurrentSearchEngineName());
             Assert.Equal("https://www.bing.com/search?q=Windows%20%E4%BA%8B%E4%BB%B6ID%206005", ConfigManager.GetSearchEngineUrl("Windows 事件ID 6005"));
+
+            // A line written with a trailing note, edited the same way, picks the engine too.
+            File.WriteAllText(ConfigPath, "[Settings]\nSearchEngine=google ; 可选: baidu, bing, google\n");
+            ConfigManager.LoadConfig();
+            Assert.Equal("谷歌", ConfigManager.GetCurrentSearchEngineName());
         }
     }
 }
