@@ -24,7 +24,7 @@ namespace EventLogQueryTool
         {
             // The result is unused here, but the call caches the privilege check for
             // GetPrivilegeWarningMessage.
-            bool isAdmin = CheckAdminPrivileges();
+            CheckAdminPrivileges();
             var availableLogs = GetAvailableLogNames().ToList();
 
             if (availableLogs.Count > 0)
@@ -75,9 +75,7 @@ namespace EventLogQueryTool
             
             Parallel.ForEach(validLogNames, new ParallelOptions { MaxDegreeOfParallelism = maxParallelism }, logName =>
             {
-                var sw = Stopwatch.StartNew();
                 var logEvents = SafeReadEventLog(logName, start, end);
-                sw.Stop();
                 
                 // List<T> is not thread-safe, so the parallel appends are serialised. The merged
                 // order depends on which log finishes first.
@@ -173,7 +171,7 @@ namespace EventLogQueryTool
                 using (var searcher = new ManagementObjectSearcher(query))
                 using (var results = searcher.Get())
                 {
-                    foreach (ManagementObject obj in results.Cast<ManagementObject>())
+                    foreach (ManagementObject obj in results)
                     {
                         var eventItem = ConvertManagementObject(obj);
                         if (eventItem != null)
@@ -355,7 +353,7 @@ namespace EventLogQueryTool
         private bool IsLogAvailable(string logName)
         {
             // The three built-in logs are assumed present without checking.
-            if (new[] { "System", "Application", "Microsoft-Windows-Diagnostics-Performance/Operational" }.Contains(logName, StringComparer.OrdinalIgnoreCase))
+            if (_logNames.Contains(logName, StringComparer.OrdinalIgnoreCase))
                 return true;
             try { return EventLog.Exists(logName); } catch { return false; }
         }
