@@ -37,7 +37,7 @@ namespace EventLogQueryTool
                         }
                     };
                     
-                    return _smartCache.GetEvents(startTime, endTime, filter, out int totalCount);
+                    return _smartCache.GetEvents(startTime, endTime, filter, out _);
                 }
                 return null;
             }

@@ -28,7 +28,7 @@ namespace EventLogQueryTool
         private const int MAX_DAILY_CACHE_ITEMS = 60;
         private const int MAX_COMPOSITE_CACHE_ITEMS = 100;
         /// <summary>
-        /// Not enforced by the shown code; TotalEvents is tracked but never compared with this
+        /// Not enforced; TotalEvents is tracked but never compared with this
         /// value.
         /// </summary>
         private const int MAX_TOTAL_EVENTS = 1_000_000;
@@ -124,7 +124,7 @@ namespace EventLogQueryTool
 
                 // 获取涉及的日级缓存日期
                 var dateKeys = GetDateKeysInRange(start, end);
-                var dailyDataToCache = new Dictionary<string, List<EventItem>>();
+                var cachedDailyData = new Dictionary<string, List<EventItem>>();
                 var allCached = true;
 
                 // 检查日级缓存
@@ -132,7 +132,7 @@ namespace EventLogQueryTool
                 {
                     if (_dailyCache.TryGetValue(dateKey, out var dailyCache))
                     {
-                        dailyDataToCache[dateKey] = dailyCache.Data;
+                        cachedDailyData[dateKey] = dailyCache.Data;
                     }
                     else
                     {
@@ -144,11 +144,11 @@ namespace EventLogQueryTool
                 }
 
                 // The Count check covers end earlier than start, where there are no keys at all.
-                if (allCached && dailyDataToCache.Count > 0)
+                if (allCached && cachedDailyData.Count > 0)
                 {
                     // 从日级缓存重建数据
                     var mergedEvents = new List<EventItem>();
-                    foreach (var kvp in dailyDataToCache)
+                    foreach (var kvp in cachedDailyData)
                     {
                         // The dictionary's enumeration order gives no ordering guarantee;
                         // ApplyFilter sorts the result afterwards.
@@ -192,10 +192,7 @@ namespace EventLogQueryTool
 
                 foreach (var kvp in dailySplit)
                 {
-                    var dateKey = kvp.Key;
-                    var dayEvents = kvp.Value;
-
-                    AddToDailyCache(dateKey, dayEvents);
+                    AddToDailyCache(kvp.Key, kvp.Value);
                 }
 
                 // 对指定过滤器进行预缓存
@@ -314,8 +311,7 @@ namespace EventLogQueryTool
             }
 
             // 添加新缓存
-            var item = new CompositeCacheItem(key, data, originalCount, dependencies);
-            _compositeCache[key] = item;
+            _compositeCache[key] = new CompositeCacheItem(key, data, originalCount, dependencies);
 
             // 建立反向依赖
             AddReverseDeps(dependencies, key);
@@ -323,7 +319,7 @@ namespace EventLogQueryTool
 
         private void RemoveLeastUsedDailyItem()
         {
-            // Nothing shown ever updates a daily item's LastAccess after it is created, so this
+            // Nothing ever updates a daily item's LastAccess after it is created, so this
             // orders by insertion time.
             var lruItem = _dailyCache.Values.OrderBy(i => i.LastAccess).FirstOrDefault();
             if (lruItem != null)
