@@ -207,11 +207,11 @@ namespace EventLogQueryTool
                 var match = Regex.Match(originalDescription, @"(\d+)\s*(?:秒|seconds?)");
                 if (match.Success && int.TryParse(match.Groups[1].Value, out int seconds))
                 {
-                    string speed = $"系统启动完成，启动耗时: {seconds}秒";
-                    if (seconds < 10) speed += "（快速启动）";
-                    else if (seconds < 20) speed += "（正常启动）";
-                    else speed += "（较慢启动）";
-                    return speed;
+                    string message = $"系统启动完成，启动耗时: {seconds}秒";
+                    if (seconds < 10) message += "（快速启动）";
+                    else if (seconds < 20) message += "（正常启动）";
+                    else message += "（较慢启动）";
+                    return message;
                 }
                 return "系统启动完成";
             }
