@@ -233,7 +233,7 @@ namespace EventLogQueryTool
 
         private EventItem ConvertManagementObject(ManagementObject obj)
         {
-             try
+            try
             {
                 int eventId = Convert.ToInt32(obj["EventCode"]);
                 string source = obj["SourceName"]?.ToString() ?? "";
@@ -259,10 +259,10 @@ namespace EventLogQueryTool
 
         private EventType GetEventType(int eventId, string source)
         {
-             // Checks run top to bottom and the first match wins, so Kernel-Power is tested before
-             // "Power" and "Kernel".
+            // Checks run top to bottom and the first match wins, so Kernel-Power is tested before
+            // "Power" and "Kernel".
             if (source.Contains("Shutdown") || source.Contains("Kernel-Power")) return EventType.Shutdown;
-             if (source.Contains("Power") || source.Contains("Power-Troubleshooter")) return EventType.Other;
+            if (source.Contains("Power") || source.Contains("Power-Troubleshooter")) return EventType.Other;
             if (source.Contains("Security") || source.Contains("SPP")) return EventType.Other;
             if (source.Contains("Service") || source.Contains("Control Manager")) return EventType.Other;
             if (source.Contains("Winlogon") || source.Contains("User Profiles")) return EventType.Other;
@@ -276,7 +276,7 @@ namespace EventLogQueryTool
 
         private string OptimizeSourceName(string source)
         {
-             if (string.IsNullOrEmpty(source)) return "未知来源";
+            if (string.IsNullOrEmpty(source)) return "未知来源";
             
             var sourceMapping = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
@@ -360,8 +360,8 @@ namespace EventLogQueryTool
 
         private List<EventItem> SafeReadEventLog(string logName, DateTime start, DateTime end)
         {
-             // Ranges over 7 days are split into chunks.
-             if (end - start > TimeSpan.FromDays(7))
+            // Ranges over 7 days are split into chunks.
+            if (end - start > TimeSpan.FromDays(7))
                 return ReadEventLogInChunks(logName, start, end);
 
             var events = new List<EventItem>();
@@ -392,7 +392,7 @@ namespace EventLogQueryTool
         }
         private List<EventItem> ReadEventLogInChunks(string logName, DateTime start, DateTime end)
         {
-             var events = new List<EventItem>();
+            var events = new List<EventItem>();
             var totalDays = (end - start).TotalDays;
             var chunkSize = totalDays > 30 ? TimeSpan.FromDays(5) :
                            totalDays > 7 ? TimeSpan.FromDays(3) : TimeSpan.FromDays(1);
